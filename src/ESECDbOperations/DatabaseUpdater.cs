@@ -234,7 +234,7 @@ namespace ESECDbOperations
             try
             {                
                 XmlDocument doc = new XmlDocument();
-                doc.Load(Config.DataFolder + "\\" + dbStructXml);
+                doc.Load(System.IO.Path.Combine(Config.DataFolder, dbStructXml));
 
                 XmlNodeList tablesNodeList = doc.SelectNodes("tables/table");
                 string tableName = "";
@@ -541,7 +541,7 @@ namespace ESECDbOperations
                 string queryString;
 
                 XmlDocument doc = new XmlDocument();
-                doc.Load(Config.DataFolder + "\\" + dbStructXml);
+                doc.Load(System.IO.Path.Combine(Config.DataFolder, dbStructXml));
 
                 XmlNodeList tablesNodeList = doc.SelectNodes("tables/table");
                 string tableName = "";
@@ -1365,7 +1365,7 @@ namespace ESECDbOperations
                 string queryString;
 
                 XmlDocument doc = new XmlDocument();
-                doc.Load(Config.DataFolder + "\\" + dbStructXml);
+                doc.Load(System.IO.Path.Combine(Config.DataFolder, dbStructXml));
 
                 XmlNodeList tablesNodeList = doc.SelectNodes("tables/table");
                 string tableName = "";
