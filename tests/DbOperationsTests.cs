@@ -52,7 +52,7 @@ namespace ESECDbOperations.Tests
 
 		private static string NewServerFolder()
 		{
-			return Path.Combine(Path.GetTempPath(), "esecdb-" + Guid.NewGuid().ToString("N"));
+			return Path.Combine(AppContext.BaseDirectory, "servers", Guid.NewGuid().ToString("N"));
 		}
 
 		private static void WriteSettings(string server, int maintenanceType = 0)
