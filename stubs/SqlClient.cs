@@ -49,7 +49,7 @@ namespace System.Data.SqlClient
 			DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
 			builder.ConnectionString = connectionString;
 			object value;
-			m_folder = Path.GetFullPath(builder.TryGetValue("Data Source", out value) ? value.ToString() : ".");
+			m_folder = builder.TryGetValue("Data Source", out value) ? value.ToString() : "";
 			m_initialCatalog = builder.TryGetValue("Initial Catalog", out value) ? value.ToString() : "";
 		}
 
@@ -60,8 +60,9 @@ namespace System.Data.SqlClient
 
 		public void Open()
 		{
+			// The folder is the server, relative to the current folder.
 			if (!Directory.Exists(m_folder))
-				throw new SqlException("A network-related error occurred while establishing a connection to SQL Server: the server " + m_folder + " was not found.");
+				throw new SqlException("A network-related error occurred while establishing a connection to SQL Server: the server '" + m_folder + "' was not found.");
 			SqlException.Wrap(() => Use(m_initialCatalog == "" ? "master" : m_initialCatalog));
 		}
 
@@ -182,7 +183,7 @@ namespace System.Data.SqlClient
 				command.Parameters.AddWithValue("@dataName", "master");
 				command.Parameters.AddWithValue("@dataFile", file);
 				command.Parameters.AddWithValue("@logName", "mastlog");
-				command.Parameters.AddWithValue("@logFile", Path.Combine(m_folder, "mastlog.ldf"));
+				command.Parameters.AddWithValue("@logFile", Path.Combine(Path.GetDirectoryName(file), "mastlog.ldf"));
 				command.ExecuteNonQuery();
 			}
 			Close();
@@ -206,7 +207,7 @@ namespace System.Data.SqlClient
 
 		private string DatabaseFile(string name)
 		{
-			return Path.Combine(m_folder, name.ToLowerInvariant() + ".sqlite");
+			return Path.Combine(Path.GetFullPath(m_folder), name.ToLowerInvariant() + ".sqlite");
 		}
 
 		private static string Unquote(string identifier)

@@ -241,12 +241,12 @@ namespace ESECDbOperations.Tests
 		}
 
 		/// <summary>
-		/// Stores two events 40 days old and one of now; gives the time of 30 days ago.
+		/// Stores two events 40 days old and one 2 days old; gives the time of 30 days ago.
 		/// </summary>
 		private static double StoreOldAndNewEvents()
 		{
 			DateTime old = DateTime.Now.AddDays(-40);
-			Store(3, Log("PC-OLD", 2000, old), Log("PC-OLD", 2001, old), Log("PC-NEW", 2000, DateTime.Now));
+			Store(3, Log("PC-OLD", 2000, old), Log("PC-OLD", 2001, old), Log("PC-NEW", 2000, DateTime.Now.AddDays(-2)));
 			WaitUntil(() => Count("SELECT COUNT(*) FROM [STATUS]") == 4);
 			return DateTime.Now.AddDays(-30).ToOADate();
 		}
