@@ -30,6 +30,11 @@ namespace System.Data.SqlClient
 				throw new SqlException(e.Message, e);
 			}
 		}
+
+		internal static void Wrap(Action action)
+		{
+			Wrap(() => { action(); return 0; });
+		}
 	}
 
 	/// <summary>
@@ -77,16 +82,23 @@ namespace System.Data.SqlClient
 
 		public SqlTransaction BeginTransaction(string transactionName)
 		{
-			if (m_inner == null)
-				throw new InvalidOperationException("BeginTransaction requires an open connection.");
+			CheckOpen();
 			m_transaction = SqlException.Wrap(() => m_inner.BeginTransaction());
 			return new SqlTransaction(this, m_transaction);
 		}
 
-		internal SqliteCommand Command(string sql)
+		/// <summary>
+		/// A command or transaction on a connection that isn't open fails as in SqlClient.
+		/// </summary>
+		internal void CheckOpen()
 		{
 			if (m_inner == null)
-				throw new InvalidOperationException("The command requires an open connection; the connection's current state is closed.");
+				throw new InvalidOperationException("The operation requires an open connection; the connection's current state is closed.");
+		}
+
+		internal SqliteCommand Command(string sql)
+		{
+			CheckOpen();
 			SqliteCommand command = m_inner.CreateCommand();
 			command.CommandText = sql;
 			command.Transaction = m_transaction;
@@ -163,7 +175,7 @@ namespace System.Data.SqlClient
 			return value ?? DBNull.Value;
 		}
 
-		private int Use(string name)
+		private void Use(string name)
 		{
 			string file = DatabaseFile(name);
 			bool master = name.Equals("master", StringComparison.OrdinalIgnoreCase);
@@ -188,7 +200,6 @@ namespace System.Data.SqlClient
 			}
 			Close();
 			m_inner = connection;
-			return 0;
 		}
 
 		private string Attach(string name)
@@ -234,19 +245,18 @@ namespace System.Data.SqlClient
 
 		public void Commit()
 		{
-			SqlException.Wrap(() => { m_transaction.Commit(); return End(); });
+			SqlException.Wrap(() => { m_transaction.Commit(); End(); });
 		}
 
 		public void Rollback()
 		{
-			SqlException.Wrap(() => { m_transaction.Rollback(); return End(); });
+			SqlException.Wrap(() => { m_transaction.Rollback(); End(); });
 		}
 
-		private int End()
+		private void End()
 		{
 			if (m_connection.m_transaction == m_transaction)
 				m_connection.m_transaction = null;
-			return 0;
 		}
 	}
 
@@ -289,8 +299,7 @@ namespace System.Data.SqlClient
 		{
 			return SqlException.Wrap(() =>
 			{
-				if (m_connection.State != ConnectionState.Open)
-					throw new InvalidOperationException("ExecuteNonQuery requires an open connection.");
+				m_connection.CheckOpen();
 				if (m_connection.CarryOut(CommandText))
 					return -1;
 				using (SqliteCommand command = Prepare())
@@ -456,14 +465,17 @@ namespace System.Data.SqlClient
 				}
 				string sql = string.Format("INSERT INTO [{0}] ({1}) VALUES (@p{2})", DestinationTableName.Replace("]", "]]"),
 					string.Join(", ", columns), string.Join(", @p", positions));
-				while (reader.Read())
-					using (SqliteCommand insert = m_connection.Command(sql))
+				using (SqliteCommand insert = m_connection.Command(sql))
+				{
+					foreach (int i in positions)
+						insert.Parameters.AddWithValue("@p" + i, DBNull.Value);
+					while (reader.Read())
 					{
 						foreach (int i in positions)
-							insert.Parameters.AddWithValue("@p" + i, SqlConnection.ToSqlite(reader[i]));
+							insert.Parameters["@p" + i].Value = SqlConnection.ToSqlite(reader[i]);
 						insert.ExecuteNonQuery();
 					}
-				return 0;
+				}
 			});
 		}
 
