@@ -223,21 +223,35 @@ namespace ESECDbOperations.Tests
 			Assert.Equal(s_minute, ((DateTime)status.Rows[0]["MESSAGE_TIMESTAMP"]).AddMilliseconds(-3));
 		}
 
+		/// <summary>
+		/// The local store of logs; null while it is missing or the worker writes it.
+		/// </summary>
+		private static string ReadStore()
+		{
+			try
+			{
+				return File.ReadAllText(Path.Combine(Config.DataFolder, "DatabaseLogs.xml"));
+			}
+			catch (IOException)
+			{
+				return null;
+			}
+		}
+
 		[Fact]
 		public void UnreachableServerKeepsLogsUntilItCanBeReached()
 		{
 			string server = NewServerFolder();
 			WriteSettings(server);
-			string store = Path.Combine(Config.DataFolder, "DatabaseLogs.xml");
 			s_plugin.ProcessData("InsertAgentLogs", new List<AgentLogsEntry> { Log("PC-FIRST", 2000, s_minute), Log("PC-SECOND", 2001, s_minute) });
-			WaitUntil(() => File.Exists(store) && File.ReadAllText(store).Contains("PC-SECOND"));
+			WaitUntil(() => ReadStore()?.Contains("PC-SECOND") == true);
 
 			Directory.CreateDirectory(server);
 			Assert.Equal(returnCodes.Success, s_plugin.CreateNewDatabase(Database(server)));
 			Store(3, Log("PC-LIVE", 2000, s_minute));
 			Assert.Equal(new object[] { "PC-LIVE", "PC-FIRST", "PC-SECOND" },
 				Select("SELECT [COMPUTER_NAME] FROM [AGENT_LOGS] ORDER BY [ID]").Rows.Cast<DataRow>().Select(r => r[0]));
-			WaitUntil(() => !File.ReadAllText(store).Contains("PC-SECOND"));
+			WaitUntil(() => ReadStore()?.Contains("PC-SECOND") == false);
 		}
 
 		/// <summary>
