@@ -10,11 +10,17 @@ namespace System.Data.SqlClient
 {
 	public sealed class SqlException : DbException
 	{
-		internal SqlException(string message, Exception innerException = null) : base(message, innerException)
+		internal SqlException(string message, Exception innerException = null, int number = 0) : base(message, innerException)
 		{
 			// SQL Server's client gives every SqlException this code.
 			HResult = -2146232060;
+			Number = number;
 		}
+
+		/// <summary>
+		/// SQL Server's number for the error: 208 for an unknown table, 911 for an unknown database, 0 for the others here.
+		/// </summary>
+		public int Number { get; private set; }
 
 		/// <summary>
 		/// Runs an action and hands out what fails in SQLite or in the files as a SqlException.
@@ -27,7 +33,7 @@ namespace System.Data.SqlClient
 			}
 			catch (Exception e) when (!(e is SqlException) && !(e is InvalidOperationException))
 			{
-				throw new SqlException(e.Message, e);
+				throw new SqlException(e.Message, e, e.Message.Contains("no such table") ? 208 : 0);
 			}
 		}
 
@@ -45,6 +51,7 @@ namespace System.Data.SqlClient
 		private const string Identifier = @"(\[(?:[^\]]|\]\])+\]|\w+)";
 		private readonly string m_folder;
 		private readonly string m_initialCatalog;
+		private static readonly Text.Encoding s_codePage = Text.CodePagesEncodingProvider.Instance.GetEncoding(1252);
 		private readonly HashSet<string> m_attached = new HashSet<string>();
 		private SqliteConnection m_inner;
 		internal SqliteTransaction m_transaction;
@@ -141,7 +148,7 @@ namespace System.Data.SqlClient
 		}
 
 		/// <summary>
-		/// Rewrites the T-SQL that SQLite doesn't take; string literals are left as they are.
+		/// Rewrites the T-SQL that SQLite doesn't take; string literals keep their text, as SQL Server stores it.
 		/// </summary>
 		internal string Rewrite(string sql)
 		{
@@ -150,7 +157,13 @@ namespace System.Data.SqlClient
 			{
 				parts[i] = Regex.Replace(parts[i], Identifier + @"\s*\.\s*dbo\s*\.", m => Attach(Unquote(m.Groups[1].Value)) + ".", RegexOptions.IgnoreCase);
 				if (i + 1 < parts.Length)
-					parts[i] = Regex.Replace(parts[i], @"(?<![\w\]])[Nn]$", "");
+				{
+					// A literal without N is varchar, in the code page of the databases' Latin collation.
+					string unicode = Regex.Replace(parts[i], @"(?<![\w\]])[Nn]$", "");
+					if (unicode == parts[i])
+						parts[i + 1] = s_codePage.GetString(s_codePage.GetBytes(parts[i + 1]));
+					parts[i] = unicode;
+				}
 			}
 			sql = string.Concat(parts);
 			sql = Regex.Replace(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+(.*?)\s*;?\s*$", "SELECT $2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -207,7 +220,7 @@ namespace System.Data.SqlClient
 			if (!m_attached.Contains(name.ToLowerInvariant()))
 			{
 				if (!File.Exists(DatabaseFile(name)))
-					throw new SqlException("Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+					throw new SqlException("Database '" + name + "' does not exist. Make sure that the name is entered correctly.", null, 911);
 				SqliteCommand command = Command("ATTACH DATABASE @file AS " + Quote(name));
 				command.Parameters.AddWithValue("@file", DatabaseFile(name));
 				command.ExecuteNonQuery();

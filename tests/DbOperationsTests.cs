@@ -55,7 +55,7 @@ namespace ESECDbOperations.Tests
 			return Path.Combine(AppContext.BaseDirectory, "servers", Guid.NewGuid().ToString("N"));
 		}
 
-		private static void WriteSettings(string server, int maintenanceType = 0)
+		private static void WriteSettings(string server, string maintenanceType = "0")
 		{
 			new XElement("DatabaseSettings", new XElement("Server", server), new XElement("Database", "ESECLOGS"),
 				new XElement("User", ""), new XElement("Pass", ""), new XElement("MaintenanceType", maintenanceType),
@@ -149,6 +149,9 @@ namespace ESECDbOperations.Tests
 			Assert.Equal(returnCodes.Success, s_plugin.CreateNewBackupDb(Database(server, "ESECLOGSBkp")));
 			Assert.Equal(returnCodes.Success, s_plugin.CheckDatabaseStructure(Database(server, "ESECLOGSBkp"), true, out version));
 			Assert.Equal(returnCodes.Db_not_exist, s_plugin.CheckDatabaseStructure(Database(server, "OTHER"), false, out version));
+			// A database that the server can't read is a failure, not a missing database.
+			File.WriteAllText(Path.Combine(server, "broken.sqlite"), "not a database");
+			Assert.Equal(returnCodes.Fail, s_plugin.CheckDatabaseStructure(Database(server, "BROKEN"), false, out version));
 			Assert.Equal(returnCodes.Connect_fail, s_plugin.CheckDatabaseStructure(Database(NewServerFolder()), false, out version));
 			Assert.Equal(returnCodes.Connect_fail, s_plugin.CreateNewDatabase(Database(NewServerFolder())));
 		}
@@ -191,6 +194,17 @@ namespace ESECDbOperations.Tests
 			Assert.Equal(vendors.Rows[0]["ID"], products.Rows[0]["VENDOR_ID"]);
 			Assert.Equal(products.Rows[0]["ID"], logs.Rows[1]["PRODUCT_ID"]);
 			Assert.Equal(1, logs.Rows[1]["CONN_PORT"]);
+
+			// New device classes, vendors and products keep names outside the Latin code page.
+			AgentLogsEntry cyrillic = Log("PC-2", 2000, s_minute);
+			cyrillic.DeviceClassName = "Накопитель";
+			cyrillic.ProductVendorName = "Кингстон";
+			cyrillic.ProductProductId = "";
+			cyrillic.ProductName = "Флешка";
+			Store(3, cyrillic);
+			Assert.Equal(new object[] { "Накопитель", "Кингстон", "Флешка" }, Select("SELECT [CLASS_NAME], [V].[NAME] AS [VENDOR], [P].[NAME] AS [PRODUCT] " +
+				"FROM [AGENT_LOGS] [A] JOIN [DEVICE_CLASSES] [D] ON [D].[ID] = [A].[DEVICE_CLASS] JOIN [PRODUCTS] [P] ON [P].[ID] = [A].[PRODUCT_ID] " +
+				"JOIN [VENDORS] [V] ON [V].[ID] = [P].[VENDOR_ID] WHERE [COMPUTER_NAME] = 'PC-2'").Rows[0].ItemArray);
 		}
 
 		[Fact]
@@ -200,9 +214,12 @@ namespace ESECDbOperations.Tests
 			s_plugin.ProcessData("InsertLogs", new List<AgentLogsEntry> { Log("PC-OTHER", 2000, s_minute) });
 			WriteSettings("");
 			s_plugin.ProcessData("InsertAgentLogs", new List<AgentLogsEntry> { Log("PC-NOSERVER", 2000, s_minute) });
+			// A maintenance setting that isn't a number doesn't stop the logs.
+			WriteSettings(server, "weekly");
+			s_plugin.ProcessData("InsertAgentLogs", new List<AgentLogsEntry> { Log("PC-2", 2000, s_minute) });
 			WriteSettings(server);
-			Store(1, Log("PC-1", 2000, s_minute));
-			Assert.Equal("PC-1", Select("SELECT [COMPUTER_NAME] FROM [AGENT_LOGS]").Rows[0][0]);
+			Store(2, Log("PC-1", 2000, s_minute));
+			Assert.Equal("PC-1 PC-2", Computers("AGENT_LOGS"));
 		}
 
 		[Fact]
@@ -252,6 +269,19 @@ namespace ESECDbOperations.Tests
 			Assert.Equal(new object[] { "PC-LIVE", "PC-FIRST", "PC-SECOND" },
 				Select("SELECT [COMPUTER_NAME] FROM [AGENT_LOGS] ORDER BY [ID]").Rows.Cast<DataRow>().Select(r => r[0]));
 			WaitUntil(() => ReadStore()?.Contains("PC-SECOND") == false);
+
+			// A plug-in that starts with stored logs retries them at once, and takes new logs meanwhile.
+			DatabaseLogs store = new DatabaseLogs();
+			for (int i = 0; i < 2000; i++)
+				store.AddAgentLog(Log("PC-STORED", 2000, s_minute));
+			store.Save();
+			DbOperationsPlugin restarted = new DbOperationsPlugin();
+			restarted.Initialize(new Host(), new List<string>());
+			Assert.True(SpinWait.SpinUntil(() => Count("SELECT COUNT(*) FROM [AGENT_LOGS] WHERE [COMPUTER_NAME] = 'PC-STORED'") > 0, 60000));
+			restarted.ProcessData("InsertAgentLogs", new List<AgentLogsEntry> { Log("PC-MEANWHILE", 2000, s_minute) });
+			Assert.Contains("PC-STORED", ReadStore());
+			WaitUntil(() => Count("SELECT COUNT(*) FROM [AGENT_LOGS] WHERE [COMPUTER_NAME] = 'PC-MEANWHILE'") == 1);
+			restarted.Uninitialize();
 		}
 
 		/// <summary>
@@ -325,7 +355,7 @@ namespace ESECDbOperations.Tests
 			onTimedEvent.Invoke(s_plugin, new object[] { null, null });
 			Assert.Equal("PC-NEW PC-OLD", Computers("AGENT_LOGS"));
 
-			WriteSettings(server, 2);
+			WriteSettings(server, "2");
 			// The handler rereads the settings only when the file is newer than its last read, and a
 			// file's time is coarser than the clock's.
 			File.SetLastWriteTime(Config.DbSettingsXml, DateTime.Now.AddSeconds(1));

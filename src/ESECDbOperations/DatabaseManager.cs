@@ -101,6 +101,10 @@ namespace ESECDbOperations
                 GFILog.LogError("Unable to determine whether database exists: {0}", exc.Message);
                 return returnCodes.Fail;
             }
+            finally
+            {
+                m_updater.DisconnectFromServer();
+            }
         }
 
         /// <summary>
@@ -250,6 +254,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
                 retVal = returnCodes.Fail;
             }
             return retVal;
@@ -294,6 +299,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
 
                 retCode = returnCodes.Fail;
             }
@@ -312,6 +318,7 @@ namespace ESECDbOperations
                         retCode = returnCodes.Connect_fail;
                 }
 
+                if (retCode != returnCodes.Connect_fail)
                 {
                     int dbExists = m_updater.CheckIfDatabaseExists(data.DatabaseName);
                     if (dbExists == 1)
@@ -362,6 +369,7 @@ namespace ESECDbOperations
                     if (!m_updater.ConnectToServer(sourceData))
                         retCode = returnCodes.Connect_fail;
                 }
+                if (retCode != returnCodes.Connect_fail)
                 {
                     if (m_updater.CheckIfDatabaseExists(sourceData.DatabaseName) == 1 &&
                         m_updater.CheckIfDatabaseExists(sDestinationDatabaseName) == 1)
@@ -427,6 +435,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
                 retCode = returnCodes.Fail;
             }
             return retCode;
@@ -640,6 +649,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
                 retCode = returnCodes.Fail;
             }
             return retCode;
@@ -666,6 +676,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
                 retCode = returnCodes.Fail;
             }
             return retCode;
@@ -692,6 +703,7 @@ namespace ESECDbOperations
             catch (Exception exc)
             {
                 GFILog.LogEntry(GFILogType.system, "Unexpected error: {0}", exc.Message);
+                m_updater.DisconnectFromServer();
                 retCode = returnCodes.Fail;
             }
             return retCode;

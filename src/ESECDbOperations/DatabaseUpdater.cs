@@ -164,10 +164,16 @@ namespace ESECDbOperations
             }
             catch (SqlException exc)
             {
-                if (exc.ErrorCode == -2146232060)
+                // Only an unknown database or object means that it does not exist.
+                if (exc.Number == 911 || exc.Number == 208)
                 {
                     GFILog.LogEntry(GFILogType.Normal, "Database does not exist");
                     result = 0;
+                }
+                else
+                {
+                    GFILog.LogEntry(GFILogType.Error, "Unexpected exception: {0}", exc.Message);
+                    result = -1;
                 }
             }
             catch (Exception e)
@@ -201,6 +207,7 @@ namespace ESECDbOperations
         public string CheckDatabaseVersion()
         {
             string ver;
+            SqlDataReader dataReader = null;
             try
             {
                 // check version by taking top most version from the version table
@@ -209,7 +216,7 @@ namespace ESECDbOperations
                 SqlCommand cmd = new SqlCommand(queryString, m_connection);
                 cmd.CommandTimeout = this.CommandTimeout;
 
-                SqlDataReader dataReader = cmd.ExecuteReader();
+                dataReader = cmd.ExecuteReader();
 
                 dataReader.Read();
 
@@ -222,6 +229,8 @@ namespace ESECDbOperations
             catch
             {
                 GFILog.LogInfo("Not versioned database.");
+                if (dataReader != null && !dataReader.IsClosed)
+                    dataReader.Close();
             }
 
             return "";
@@ -657,7 +666,7 @@ namespace ESECDbOperations
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.Error, "Unhanded exception while creating tables.", e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Unhanded exception while creating tables. {0}", e.Message);
                 ret = false;
             }
 
@@ -786,6 +795,7 @@ namespace ESECDbOperations
             catch (Exception e)
             {
                 GFILog.LogEntry(GFILogType.Error, "Unhanded exception when creating database structure: {0}", e.Message);
+                throw;
             }
         }
 
@@ -1066,7 +1076,7 @@ namespace ESECDbOperations
             SqlCommand cmd;
             SqlTransaction transactionDestinationDb = null;
             SqlTransaction transactionSourceDb = null;
-            SqlConnection destinationConnection;
+            SqlConnection destinationConnection = null;
             SqlDataReader dataReader = null;
             
             try
@@ -1120,6 +1130,7 @@ namespace ESECDbOperations
                 cmd.CommandTimeout = this.CommandTimeout;
                 dataReader = cmd.ExecuteReader();
                 System.Data.DataTable dt = ConstructData(dataReader);
+                dataReader.Close();
                 int count = dt.Rows.Count;
                 queryString = "SET IDENTITY_INSERT [DEVICE_CLASSES] ON";
                 cmd = new SqlCommand(queryString, destinationConnection, transactionDestinationDb);
@@ -1352,6 +1363,8 @@ namespace ESECDbOperations
             {
                 if( dataReader != null && !dataReader.IsClosed )
                     dataReader.Close();
+                if (destinationConnection != null && destinationConnection.State == System.Data.ConnectionState.Open)
+                    destinationConnection.Close();
             }
             return ret;
         }
@@ -1737,7 +1750,7 @@ namespace ESECDbOperations
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.Error, "Error inserting data:", e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error inserting data: {0}", e.Message);
                 while (e.InnerException != null)
                 {
                     GFILog.LogWarning("Inner exception: {0}", e.InnerException.Message);
@@ -1754,7 +1767,7 @@ namespace ESECDbOperations
         {
             try
             {
-                string queryString = string.Format("INSERT INTO [DEVICE_CLASSES] ([CLASS_NAME], [DESCRIPTION], [ESEC_CATEGORY_ID]) VALUES ('{0}', '{1}', {2})",
+                string queryString = string.Format("INSERT INTO [DEVICE_CLASSES] ([CLASS_NAME], [DESCRIPTION], [ESEC_CATEGORY_ID]) VALUES (N'{0}', N'{1}', {2})",
                     EscapeSQLString(deviceClassName), EscapeSQLString(deviceClassDescription), esecCategoryId.ToString());
 
                 GFILog.LogInfo("Inserting device class, query string: {0}", queryString);
@@ -1766,7 +1779,7 @@ namespace ESECDbOperations
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.Error, "Error inserting new device class:", e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error inserting new device class: {0}", e.Message);
                 while (e.InnerException != null)
                 {
                     GFILog.LogWarning("Inner exception: {0}", e.InnerException.Message);
@@ -1779,7 +1792,7 @@ namespace ESECDbOperations
         {
             try
             {
-                string queryString = string.Format("INSERT INTO [VENDORS] ([NAME]) VALUES ('{0}')",
+                string queryString = string.Format("INSERT INTO [VENDORS] ([NAME]) VALUES (N'{0}')",
                     EscapeSQLString(vendorName));
                 SqlCommand cmd = new SqlCommand(queryString, defaultConnection);
                 cmd.CommandTimeout = this.CommandTimeout;
@@ -1789,7 +1802,7 @@ namespace ESECDbOperations
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.Error, "Error inserting new vendor:", e.Message);
+                GFILog.LogEntry(GFILogType.Error, "Error inserting new vendor: {0}", e.Message);
             }
         }
 
@@ -1798,7 +1811,7 @@ namespace ESECDbOperations
             string queryString = "";
             try
             {
-                queryString = string.Format("INSERT INTO [PRODUCTS] ([PRODUCT_ID], [VENDOR_ID], [NAME]) VALUES ('{0}', '{1}', '{2}')",
+                queryString = string.Format("INSERT INTO [PRODUCTS] ([PRODUCT_ID], [VENDOR_ID], [NAME]) VALUES (N'{0}', '{1}', N'{2}')",
                     EscapeSQLString(productId), EscapeSQLString(vendorId), EscapeSQLString(productName));
                 SqlCommand cmd = new SqlCommand(queryString, defaultConnection);
                 cmd.CommandTimeout = this.CommandTimeout;
@@ -1807,8 +1820,8 @@ namespace ESECDbOperations
             }
             catch (Exception e)
             {
-                GFILog.LogEntry(GFILogType.Error, "Error inserting new product:", e.Message);
-                GFILog.LogEntry(GFILogType.Verbose, "Query tried to be executed:", queryString);
+                GFILog.LogEntry(GFILogType.Error, "Error inserting new product: {0}", e.Message);
+                GFILog.LogEntry(GFILogType.Verbose, "Query tried to be executed: {0}", queryString);
             }
         }
 

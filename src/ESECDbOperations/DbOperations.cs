@@ -135,9 +135,9 @@ namespace ESECDbOperations
 			switch(protocolName)
 			{
                 case "InsertAgentLogs":
-                    // Logs are accepted only when a database server is configured; otherwise the
+                    // Logs are accepted unless the settings name no database server; then the
                     // batch is discarded.
-                    if (GetDbSettingsFromXml().ServerName != "")
+                    if (GetDbSettingsFromXml()?.ServerName != "")
                     {
                         List<AgentLogsEntry> logsList = (List<AgentLogsEntry>)protocol;
                         testLogsCount += logsList.Count;
@@ -159,6 +159,10 @@ namespace ESECDbOperations
 			base.Uninitialize();
 
 			LandetroLogging.LANDETROLog.LogEntry(LandetroLogging.LANDETROLogType.Informational, ">> Uninitialize NetPlugin");
+
+			// Initialize starts a new timer, so this one is released.
+			if (myTimer != null)
+				myTimer.Dispose();
 
 			// Closes only the shared default connection and only when it is open.
 			if (m_databaseManager.m_updater.DefaultConnection != null && m_databaseManager.m_updater.DefaultConnection.State == ConnectionState.Open)
@@ -277,9 +281,9 @@ namespace ESECDbOperations
                     // run is not retried until the next five-hour window.
                     lastBackupDone = DateTime.Now.ToOADate();
                     generalSettings.Begin();
-                    // Stored with the en-US culture and no group separator so the number reads
-                    // back the same on any server locale.
-                    generalSettings.SetProperty("LastDbMaintenance", lastBackupDone.ToString("N", cultinf));
+                    // Stored in round-trip form with the en-US culture so the number reads back
+                    // the same on any server locale.
+                    generalSettings.SetProperty("LastDbMaintenance", lastBackupDone.ToString("R", cultinf));
                     generalSettings.Commit();
                     dbMaintenanceInWork = false;
                 }
@@ -560,6 +564,14 @@ namespace ESECDbOperations
                         if (removeFromSettings)
                         {
                             dbLogs.Save();
+                        }
+
+                        // Stored entries are retried without the queue lock, so AddAgentLog can
+                        // append meanwhile.
+                        if (lockTaken)
+                        {
+                            Monitor.Exit(synchObj);
+                            lockTaken = false;
                         }
 
                         // Stored entries are retried after a successful live insert or when ten

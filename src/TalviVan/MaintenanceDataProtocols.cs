@@ -68,6 +68,7 @@ namespace TalviVan
 	/// <summary>
 	/// Methods to check the database structure and/or existance
 	/// </summary>
+	[Serializable]
 	public class CheckDatabaseReturn : MaintenanceDPReturnBase
 	{
 		#region Public Interface
