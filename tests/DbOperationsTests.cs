@@ -131,6 +131,12 @@ namespace ESECDbOperations.Tests
 			WaitUntil(() => s_host.Sent.Count > sent && Count("SELECT COUNT(*) FROM [AGENT_LOGS]") == expectedRows);
 		}
 
+		/// <summary>
+		/// The agent logs joined with their device class, product and vendor.
+		/// </summary>
+		private const string LogsWithNames = "FROM [AGENT_LOGS] [A] JOIN [DEVICE_CLASSES] [D] ON [D].[ID] = [A].[DEVICE_CLASS] " +
+			"JOIN [PRODUCTS] [P] ON [P].[ID] = [A].[PRODUCT_ID] JOIN [VENDORS] [V] ON [V].[ID] = [P].[VENDOR_ID]";
+
 		private static DataTable Select(string sql)
 		{
 			DataTable table;
@@ -202,9 +208,7 @@ namespace ESECDbOperations.Tests
 			cyrillic.ProductProductId = "";
 			cyrillic.ProductName = "Флешка";
 			Store(3, cyrillic);
-			Assert.Equal(new object[] { "Накопитель", "Кингстон", "Флешка" }, Select("SELECT [CLASS_NAME], [V].[NAME] AS [VENDOR], [P].[NAME] AS [PRODUCT] " +
-				"FROM [AGENT_LOGS] [A] JOIN [DEVICE_CLASSES] [D] ON [D].[ID] = [A].[DEVICE_CLASS] JOIN [PRODUCTS] [P] ON [P].[ID] = [A].[PRODUCT_ID] " +
-				"JOIN [VENDORS] [V] ON [V].[ID] = [P].[VENDOR_ID] WHERE [COMPUTER_NAME] = 'PC-2'").Rows[0].ItemArray);
+			Assert.Equal(new object[] { "Накопитель", "Кингстон", "Флешка" }, Select("SELECT [CLASS_NAME], [V].[NAME] AS [VENDOR], [P].[NAME] AS [PRODUCT] " + LogsWithNames + " WHERE [COMPUTER_NAME] = 'PC-2'").Rows[0].ItemArray);
 		}
 
 		[Fact]
@@ -334,9 +338,7 @@ namespace ESECDbOperations.Tests
 			Assert.Equal("PC-OLD", Computers("AGENT_LOGS", manager, backup));
 			Assert.Equal("PC-OLD", Computers("STATUS", manager, backup));
 			DataTable rows;
-			manager.ExecuteSelectQuery(backup, "SELECT [CLASS_NAME], [V].[NAME], [P].[PRODUCT_ID] FROM [AGENT_LOGS] [A] " +
-				"JOIN [DEVICE_CLASSES] [D] ON [D].[ID] = [A].[DEVICE_CLASS] JOIN [PRODUCTS] [P] ON [P].[ID] = [A].[PRODUCT_ID] " +
-				"JOIN [VENDORS] [V] ON [V].[ID] = [P].[VENDOR_ID]", out rows);
+			manager.ExecuteSelectQuery(backup, "SELECT [CLASS_NAME], [V].[NAME], [P].[PRODUCT_ID] " + LogsWithNames, out rows);
 			Assert.Equal(2, rows.Rows.Count);
 			Assert.Equal(new object[] { "USBSTOR", "Kingston", "0x1666" }, rows.Rows[0].ItemArray);
 		}
