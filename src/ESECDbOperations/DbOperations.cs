@@ -54,8 +54,8 @@ namespace ESECDbOperations
 		private const int messageConnectionBlocked = 2001;
 		private const int messageReadAllowed = 2002;
 		private const int messageReadBlocked = 2003;
-		double lastBackupDone = 0;
-		int testLogsCount = 0;
+		double lastDbMaintenance = 0;
+		int totalLogsCount = 0;
 
 		public override string PluginName
 		{
@@ -109,7 +109,7 @@ namespace ESECDbOperations
             dbMaintenanceInWork = false;
 
             generalSettings = new GeneralSettings();
-            lastBackupDone = Utils.SafeConvertToDouble(generalSettings.GetProperty("LastDbMaintenance"));
+            lastDbMaintenance = Utils.SafeConvertToDouble(generalSettings.GetProperty("LastDbMaintenance"));
             maintenanceSqlQuery = generalSettings.GetProperty("DbMaintenanceFilterQuery");
             lastGeneralSettingsRead = DateTime.Now.ToOADate();
 
@@ -120,10 +120,10 @@ namespace ESECDbOperations
 
             // Maintenance is checked every five minutes; the timer field keeps it referenced while
             // the plug-in lives.
-            myTimer = new System.Timers.Timer(300000);//5 minutes
-            myTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
-            myTimer.Start();
-            GC.KeepAlive(myTimer);
+            maintenanceTimer = new System.Timers.Timer(300000);//5 minutes
+            maintenanceTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
+            maintenanceTimer.Start();
+            GC.KeepAlive(maintenanceTimer);
 
 			return true;
 		}
@@ -140,8 +140,8 @@ namespace ESECDbOperations
                     if (GetDbSettingsFromXml()?.ServerName != "")
                     {
                         List<AgentLogsEntry> logsList = (List<AgentLogsEntry>)protocol;
-                        testLogsCount += logsList.Count;
-                        LandetroLogging.LANDETROLog.LogInfo("Total log count: {0}", testLogsCount);
+                        totalLogsCount += logsList.Count;
+                        LandetroLogging.LANDETROLog.LogInfo("Total log count: {0}", totalLogsCount);
                         AddAgentLog(logsList);
                     }
                     break;
@@ -161,8 +161,8 @@ namespace ESECDbOperations
 			LandetroLogging.LANDETROLog.LogEntry(LandetroLogging.LANDETROLogType.Informational, ">> Uninitialize NetPlugin");
 
 			// Initialize starts a new timer, so this one is released.
-			if (myTimer != null)
-				myTimer.Dispose();
+			if (maintenanceTimer != null)
+				maintenanceTimer.Dispose();
 
 			// Closes only the shared default connection and only when it is open.
 			if (m_databaseManager.m_updater.DefaultConnection != null && m_databaseManager.m_updater.DefaultConnection.State == ConnectionState.Open)
@@ -245,14 +245,14 @@ namespace ESECDbOperations
                 if (lastGeneralSettingsRead < fi.LastWriteTime.ToOADate())
                 {
                     generalSettings.Reload();
-                    lastBackupDone = Utils.SafeConvertToDouble(generalSettings.GetProperty("LastDbMaintenance"));
+                    lastDbMaintenance = Utils.SafeConvertToDouble(generalSettings.GetProperty("LastDbMaintenance"));
                     maintenanceSqlQuery = generalSettings.GetProperty("DbMaintenanceFilterQuery");
                     lastGeneralSettingsRead = DateTime.Now.ToOADate();
                 }
 
                 // Maintenance runs at most once per five hours, and the timestamp is persisted so
                 // a restart does not run it again early.
-                if (DateTime.FromOADate(lastBackupDone).AddHours(5) <= DateTime.Now && !dbMaintenanceInWork)
+                if (DateTime.FromOADate(lastDbMaintenance).AddHours(5) <= DateTime.Now && !dbMaintenanceInWork)
                 {
                     dbMaintenanceInWork = true;
                     double hours = databaseSettings.MaintenanceIntervalValue;
@@ -279,11 +279,11 @@ namespace ESECDbOperations
 
                     // The run time is stored even when the backup or delete failed, so a failed
                     // run is not retried until the next five-hour window.
-                    lastBackupDone = DateTime.Now.ToOADate();
+                    lastDbMaintenance = DateTime.Now.ToOADate();
                     generalSettings.Begin();
                     // Stored in round-trip form with the en-US culture so the number reads back
                     // the same on any server locale.
-                    generalSettings.SetProperty("LastDbMaintenance", lastBackupDone.ToString("R", cultinf));
+                    generalSettings.SetProperty("LastDbMaintenance", lastDbMaintenance.ToString("R", cultinf));
                     generalSettings.Commit();
                     dbMaintenanceInWork = false;
                 }
@@ -301,7 +301,7 @@ namespace ESECDbOperations
 			{
 				// Only message types 2000 to 2003 are counted; each allowed or blocked event adds
 				// to both a category row and a port row.
-				if (agentLogsEntry.MessageType >= 2000 && agentLogsEntry.MessageType <= 2003) // Ignore other message types
+				if (agentLogsEntry.MessageType >= messageConnectionAllowed && agentLogsEntry.MessageType <= messageReadBlocked) // Ignore other message types
 				{
 					// The timestamp is rounded down to its minute so every event from one computer
 					// in the same minute lands in one status bucket, e.g. 10:42:37.512 becomes
@@ -548,7 +548,7 @@ namespace ESECDbOperations
                                     continue;
                                 }   
                                 inserted = true;
-                                if(insertedAgentLogs.MessageType >= 2000 && insertedAgentLogs.MessageType <= 2003) // Ignore other message types
+                                if(insertedAgentLogs.MessageType >= messageConnectionAllowed && insertedAgentLogs.MessageType <= messageReadBlocked) // Ignore other message types
                                     AddAgentStatusToList(insertedAgentLogs);
                                 
                             }
@@ -594,7 +594,7 @@ namespace ESECDbOperations
                                         break;   
                                     }
                                     dbLogs.RemoveAgentLog();
-                                    if(insertedAgentLogs.MessageType >= 2000 && insertedAgentLogs.MessageType <= 2003) // Ignore other message types
+                                    if(insertedAgentLogs.MessageType >= messageConnectionAllowed && insertedAgentLogs.MessageType <= messageReadBlocked) // Ignore other message types
                                         AddAgentStatusToList(insertedAgentLogs);
                                 }
                                 if (agentStatusList.Count > 0)
@@ -677,7 +677,7 @@ namespace ESECDbOperations
         Double lastDbSettingsXmlRead;
         
         bool dbMaintenanceInWork;
-        System.Timers.Timer myTimer;
+        System.Timers.Timer maintenanceTimer;
 
         System.Globalization.CultureInfo cultinf;
 
