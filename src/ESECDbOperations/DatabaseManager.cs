@@ -10,7 +10,6 @@ using System.Globalization;
 using OpCommon;
 
 using TalviVan;
-using ESECPDataProtocols = TalviVan;
 
 using GfiLogging;
 
@@ -160,8 +159,8 @@ namespace ESECDbOperations
                             for (int i = 0; i < oldStructs.GetLength(0); i++)
                             {
                                 //create real structure name
-                                string OldDbSturctureFileName = string.Format(oldDbStructXmlName, oldStructs[i]);
-                                if (m_updater.CheckDatabaseStructure(OldDbSturctureFileName))
+                                string oldDbStructureFileName = string.Format(oldDbStructXmlName, oldStructs[i]);
+                                if (m_updater.CheckDatabaseStructure(oldDbStructureFileName))
                                 {
                                     //if structure is fine, create corresponding message
                                     version = oldStructs[i];
@@ -719,9 +718,9 @@ namespace ESECDbOperations
                 mdpb.UserName = ds.GetProperty("User");
                 mdpb.Password = ds.GetProperty("Pass");
                 if (mdpb.UserName != "")
-                    mdpb.AuthenticationType = ESECPDataProtocols.AuthenticationType.SQLServer;
+                    mdpb.AuthenticationType = AuthenticationType.SQLServer;
                 else
-                    mdpb.AuthenticationType = ESECPDataProtocols.AuthenticationType.Windows;
+                    mdpb.AuthenticationType = AuthenticationType.Windows;
                 return mdpb;
             }
             catch (Exception exc)
