@@ -354,9 +354,9 @@ namespace ESECDbOperations
 
                 System.Data.DataTable table = ConstructData(dataReader);
 
-                int numberOfRows = table.Columns.Count;
+                int numberOfColumns = table.Columns.Count;
 
-                if (numberOfRows != fieldData.Length)
+                if (numberOfColumns != fieldData.Length)
                 {
                     GFILog.LogEntry(GFILogType.Normal, "Field count is different in dbstruct xml as in the database!");
                     fieldExists = false;
@@ -369,7 +369,7 @@ namespace ESECDbOperations
 
                 int colIndex;
                 Type colType;
-                for( int j = 0; j < numberOfRows; j++ )
+                for( int j = 0; j < numberOfColumns; j++ )
                 {                    
                     colIndex = table.Columns.IndexOf(fieldData[j].Name);
                     if (colIndex >= 0)
@@ -1507,8 +1507,6 @@ namespace ESECDbOperations
                     }
                     if (sqlFields.UniqueComposite)
                     {
-                        string indexName = string.Format("IDX_{0}", tableName.ToUpper());
-   
                         checkIndexesESECSQLFields[counter] = sqlFields;
                         counter++;
                         someIndexNotExists = true;
@@ -1593,7 +1591,7 @@ namespace ESECDbOperations
 
         public bool InsertAgentLogs(AgentLogsEntry dataProtocol) // refill
         {
-            string productProductId, productName, productVendorName;
+            string productProductId, productVendorName;
             int deviceClassId, esecCategoryId, connectionPortId, productId;
             double dateTimeOADate;
             StringBuilder sb;
